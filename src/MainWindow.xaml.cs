@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -10,7 +11,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
-using KeyDictionary = System.Collections.Generic.Dictionary<string, string>;
 
 namespace ElbeZo;
 
@@ -140,7 +140,7 @@ public partial class MainWindow
                         case "set_hotkeys":
                             if (!document.RootElement.TryGetProperty("hotkeys", out var values)) break;
                             // Non-string values throw and end in the catch below.
-                            var desired = JsonSerializer.Deserialize<KeyDictionary>(values.GetRawText());
+                            var desired = JsonSerializer.Deserialize<Dictionary<string, string>>(values.GetRawText());
                             if (desired is not null && _hotkeys is not null) SendHotkeyStatus(_hotkeys.SetHotkeys(desired));
                             else if (_hotkeys is null) PostJson(new { type = "hotkeys_status", global = false, pttGlobal = false, errors = new[] { _hotkeyFailure ?? "Windows shortcut registration is unavailable." } });
                             break;
