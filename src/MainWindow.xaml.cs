@@ -342,8 +342,7 @@ public partial class MainWindow
             ZipFile.ExtractToDirectory(zipPath, stagePath, true);
             if (!File.Exists(Path.Combine(stagePath, "ElbeZo.exe"))) throw new InvalidOperationException("The update package does not contain ElbeZo.exe.");
 
-            var current = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-            var target = current;
+            var target = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             // If the running folder is not writable, the update goes to
             // LocalAppData\Programs\ElbeZo and the shortcut is repointed there.
             if (!CanWriteDirectory(target))
@@ -465,7 +464,7 @@ public partial class MainWindow
         if (File.Exists(endpointPath))
         {
             var text = File.ReadAllText(endpointPath).Trim();
-            if (Uri.TryCreate(text, UriKind.Absolute, out var uri) && uri is not null) return text;
+            if (Uri.TryCreate(text, UriKind.Absolute, out _)) return text;
         }
 
         return StableUrl;
